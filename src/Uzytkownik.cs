@@ -1,0 +1,11 @@
+using System.Data.SqlClient;
+
+namespace zenrilor.dodatki.nexo
+{
+    public class Uzytkownik
+    {
+        public int Id { get; set; }
+        public string Sygrantura { get; set; }
+        public string Nazwa { get; set; }
+    }
+}
