@@ -394,11 +394,6 @@ namespace SerwerSql
                     w.Write((byte)0x26);
                     w.Write((byte)RozmiarLiczby(typ));
                 }
-                else if (typ == typeof(bool))
-                {
-                    w.Write((byte)0x68);
-                    w.Write((byte)1);
-                }
                 else if (typ == typeof(DateTime))
                 {
                     w.Write((byte)0x6F);
@@ -424,41 +419,37 @@ namespace SerwerSql
                 Type typ = czytnik.GetFieldType(i);
                 object wartosc = czytnik.GetValue(i);
                 int rozmiar = RozmiarLiczby(typ);
+                bool tekst = rozmiar == 0 && typ != typeof(DateTime);
 
-                if (rozmiar > 0 || typ == typeof(bool) || typ == typeof(DateTime))
+                if (wartosc == DBNull.Value)
                 {
-                    if (wartosc == DBNull.Value)
+                    if (tekst)
                     {
-                        w.Write((byte)0);
-                    }
-                    else if (rozmiar > 0)
-                    {
-                        w.Write((byte)rozmiar);
-                        w.Write(BitConverter.GetBytes(Convert.ToInt64(wartosc)), 0, rozmiar);
-                    }
-                    else if (typ == typeof(bool))
-                    {
-                        w.Write((byte)1);
-                        w.Write((bool)wartosc);
+                        w.Write((ushort)0xFFFF);
                     }
                     else
                     {
-                        // Days since 1900-01-01, then the time of day in 1/300 of a second.
-                        DateTime data = (DateTime)wartosc;
-                        w.Write((byte)8);
-                        w.Write((data.Date - new DateTime(1900, 1, 1)).Days);
-                        w.Write((uint)(data.TimeOfDay.Ticks * 300 / TimeSpan.TicksPerSecond));
+                        w.Write((byte)0);
                     }
                 }
-                else if (wartosc == DBNull.Value)
+                else if (rozmiar > 0)
                 {
-                    w.Write((ushort)0xFFFF);
+                    w.Write((byte)rozmiar);
+                    w.Write(BitConverter.GetBytes(Convert.ToInt64(wartosc)), 0, rozmiar);
+                }
+                else if (!tekst)
+                {
+                    // Days since 1900-01-01, then the time of day in 1/300 of a second.
+                    DateTime data = (DateTime)wartosc;
+                    w.Write((byte)8);
+                    w.Write((data.Date - new DateTime(1900, 1, 1)).Days);
+                    w.Write((uint)(data.TimeOfDay.Ticks * 300 / TimeSpan.TicksPerSecond));
                 }
                 else
                 {
-                    byte[] tekst = Encoding.Unicode.GetBytes(Convert.ToString(wartosc, CultureInfo.InvariantCulture));
-                    w.Write((ushort)tekst.Length);
-                    w.Write(tekst);
+                    byte[] bajty = Encoding.Unicode.GetBytes(Convert.ToString(wartosc, CultureInfo.InvariantCulture));
+                    w.Write((ushort)bajty.Length);
+                    w.Write(bajty);
                 }
             }
         }
