@@ -104,9 +104,9 @@ namespace zenrilor.dodatki.nexo
                     sqlConn.Open();
                 }
 
-                // Only users with uz_Status = 1 are returned; if either name part is NULL the
-                // concatenation is NULL and GetString throws.
-                SqlCommand command = new SqlCommand("SELECT uz_Id, uz_Login, (uz_Imie + ' ' + uz_Nazwisko) as Nazwa FROM pd_Uzytkownik WHERE uz_Status = 1", sqlConn);
+                // Only users with uz_Status = 1 are returned; a NULL name part counts as empty, so
+                // the concatenation is never NULL.
+                SqlCommand command = new SqlCommand("SELECT uz_Id, uz_Login, (COALESCE(uz_Imie, '') + ' ' + COALESCE(uz_Nazwisko, '')) as Nazwa FROM pd_Uzytkownik WHERE uz_Status = 1", sqlConn);
 
                 using (SqlDataReader reader = command.ExecuteReader())
                 {

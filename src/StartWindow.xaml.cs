@@ -242,7 +242,6 @@ namespace zenrilor.dodatki.nexo
                 Properties.Settings.Default.dostosowano = true;
 
                 Properties.Settings.Default.Save();
-                Properties.Settings.Default.Upgrade();
                 uruchomBylKlikniety = true;
                 MainWindow mw = new MainWindow(demo, this.textBoxNip.Text);
                 this.Hide();
@@ -320,7 +319,6 @@ namespace zenrilor.dodatki.nexo
                 Properties.Settings.Default.autentykacje = String.Join(";", autentykacje.ToArray());
 
                 Properties.Settings.Default.Save();
-                Properties.Settings.Default.Upgrade();
 
                 ladujNipy();
             }
@@ -360,7 +358,6 @@ namespace zenrilor.dodatki.nexo
                         Properties.Settings.Default.autentykacje = String.Join(";", autentykacje.ToArray());
 
                         Properties.Settings.Default.Save();
-                        Properties.Settings.Default.Upgrade();
 
                         ladujNipy();
                     }

@@ -63,6 +63,29 @@ namespace zenrilor.dodatki.nexo.Tests
             Assert.Equal(new[] { 1, 2, 3 }, uzytkownicy.Select(u => u.Id));
             Assert.Equal(new[] { "ADM", "JN", "PW" }, uzytkownicy.Select(u => u.Sygrantura));
             Assert.Equal("Piotr Wiśniewski", uzytkownicy[2].Nazwa);
+
+            // An active user without a first name is still listed, with the last name.
+            using (SqlConnection polaczenie = new SqlConnection(BazaHelper.serverConnBuilder.ConnectionString))
+            {
+                polaczenie.Open();
+                SqlCommand dodaj = new SqlCommand("INSERT INTO pd_Uzytkownik (uz_Id, uz_Login, uz_Nazwisko, uz_Status) VALUES (@v1, @v2, @v3, @v4)", polaczenie);
+                dodaj.Parameters.AddWithValue("@v1", 5);
+                dodaj.Parameters.AddWithValue("@v2", "MK");
+                dodaj.Parameters.AddWithValue("@v3", "Kowal");
+                dodaj.Parameters.AddWithValue("@v4", 1);
+                dodaj.ExecuteNonQuery();
+                try
+                {
+                    Uzytkownik bezImienia = Assert.Single(BazaHelper.PobierzUzytkownikow(), u => u.Id == 5);
+                    Assert.Equal("Kowal", bezImienia.Nazwa.Trim());
+                }
+                finally
+                {
+                    SqlCommand usun = new SqlCommand("DELETE FROM pd_Uzytkownik WHERE uz_Id = @v1", polaczenie);
+                    usun.Parameters.AddWithValue("@v1", 5);
+                    usun.ExecuteNonQuery();
+                }
+            }
         }
 
         [Fact]
