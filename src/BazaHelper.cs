@@ -115,8 +115,8 @@ namespace zenrilor.dodatki.nexo
                         Uzytkownik nowyUzytkownik = new Uzytkownik();
 
                         nowyUzytkownik.Id = reader.GetInt32(0);
-                        // The login column goes into Sygrantura.
-                        nowyUzytkownik.Sygrantura = reader.GetString(1);
+                        // The login column goes into Sygnatura.
+                        nowyUzytkownik.Sygnatura = reader.GetString(1);
                         nowyUzytkownik.Nazwa = reader.GetString(2);
 
                         wynik.Add(nowyUzytkownik);

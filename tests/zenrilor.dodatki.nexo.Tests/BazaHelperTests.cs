@@ -61,7 +61,7 @@ namespace zenrilor.dodatki.nexo.Tests
             var uzytkownicy = BazaHelper.PobierzUzytkownikow().OrderBy(u => u.Id).ToList();
 
             Assert.Equal(new[] { 1, 2, 3 }, uzytkownicy.Select(u => u.Id));
-            Assert.Equal(new[] { "ADM", "JN", "PW" }, uzytkownicy.Select(u => u.Sygrantura));
+            Assert.Equal(new[] { "ADM", "JN", "PW" }, uzytkownicy.Select(u => u.Sygnatura));
             Assert.Equal("Piotr Wiśniewski", uzytkownicy[2].Nazwa);
 
             // An active user without a first name is still listed, with the last name.
