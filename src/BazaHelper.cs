@@ -48,7 +48,7 @@ namespace zenrilor.dodatki.nexo
         /// </summary>
         public static bool SprawdzPolaczenie()
         {
-            bool tmpOutput = false;
+            bool wynik = false;
 
             try
             {
@@ -73,7 +73,7 @@ namespace zenrilor.dodatki.nexo
                 sqlConn.ConnectionString = serverConnBuilder.ConnectionString;
                 sqlConn.Open();
 
-                tmpOutput = true;
+                wynik = true;
             }
             catch (System.Exception ex)
             {
@@ -88,7 +88,7 @@ namespace zenrilor.dodatki.nexo
                 }
             }
 
-            return tmpOutput;
+            return wynik;
         }
 
         public static List<Uzytkownik> PobierzUzytkownikow()
