@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Windows;
@@ -151,10 +150,10 @@ namespace zenrilor.dodatki.nexo
         {
             // Delay plus idle priority keep the page load from competing with the data load.
             await Task.Delay(500);
-            this.Dispatcher.InvokeAsync(new Action(() =>
+            this.Dispatcher.InvokeAsync(() =>
             {
                 try { webBrowser.Navigate(UstawieniaGlobalne.PromoLink); } catch { }
-            }), DispatcherPriority.ApplicationIdle);
+            }, DispatcherPriority.ApplicationIdle);
         }
 
         private void kreatorWindow_Closing(object sender, CancelEventArgs e)

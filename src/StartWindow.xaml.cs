@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
@@ -265,7 +264,7 @@ namespace zenrilor.dodatki.nexo
                 if (profileListBox.SelectedIndex > -1)
                 {
                     serwerTextBox.Text = serwery[profileListBox.SelectedIndex];
-                    autentykacjaCheckBox.IsChecked = autentykacje[profileListBox.SelectedIndex] == "T" ? true : false;
+                    autentykacjaCheckBox.IsChecked = autentykacje[profileListBox.SelectedIndex] == "T";
                     userTextBox.Text = sqlusery[profileListBox.SelectedIndex];
                     hasloTextBox.Password = sqlpassy[profileListBox.SelectedIndex];
                     podmiotyComboBox.Text = podmioty[profileListBox.SelectedIndex];

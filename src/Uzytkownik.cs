@@ -1,5 +1,3 @@
-using System.Data.SqlClient;
-
 namespace zenrilor.dodatki.nexo
 {
     public class Uzytkownik
