@@ -11,7 +11,13 @@ if [ ! -x /usr/lib/postgresql/15/bin/postgres ]; then
 fi
 pg_lsclusters -h | grep -q '^15 *main ' || pg_createcluster 15 main
 
-if ! pg_ctlcluster 15 main status >/dev/null 2>&1; then
+# The server counts as running only when it answers: a copy of a machine taken while it ran keeps its
+# lock files, and the process id in them may belong to another process now.
+if ! pg_isready -q; then
+    pid_serwera=$(head -n 1 /var/lib/postgresql/15/main/postmaster.pid 2>/dev/null || true)
+    if [ "$(ps -o comm= -p "${pid_serwera:-0}" || true)" != postgres ]; then
+        rm -f /var/lib/postgresql/15/main/postmaster.pid /var/run/postgresql/.s.PGSQL.5432.lock
+    fi
     pg_ctlcluster 15 main start
     pg_ctlcluster 15 main status | grep -o 'PID: [0-9]*' | cut -d' ' -f2 >> uruchomione.pid
 fi
